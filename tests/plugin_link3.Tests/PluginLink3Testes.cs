@@ -60,11 +60,15 @@ namespace testes
         }
 
         [Fact]
-        public void EnviarLoteRpsSincrono_DevolveANfseComONumeroSemOAno()
+        public void EnviarLoteRpsSincrono_DevolveANfseComONumeroSemOAnoEDepoisARecusa()
         {
             string resposta = Sincrono(Lote("12"));
             Assert.Contains("<Situacao>4</Situacao>", resposta);
             Assert.Matches("^[1-9][0-9]{0,9}$", NumeroNfse(resposta));
+
+            string recusa = Sincrono(Lote("12"));
+            Assert.Contains("<Situacao>3</Situacao>", recusa);
+            Assert.Contains("<Codigo>E10</Codigo>", recusa);
         }
 
         [Fact]

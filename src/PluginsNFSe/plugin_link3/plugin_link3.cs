@@ -190,7 +190,7 @@ namespace plugins
 
             BeltaroEnviarLoteRps(envio, url, certificado, ref resposta);
 
-            //se não houve erro, ele faz a consulta do lote
+            //consulta o lote pelo protocolo devolvido no envio: o lote, ou série.número do RPS quando houve erro
             if (resposta.Contains("<Protocolo>"))
             {
                 BeltaroConsultarLoteRpsEnvio consultarLote = new BeltaroConsultarLoteRpsEnvio();
@@ -204,7 +204,7 @@ namespace plugins
                 consultarLote.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal =
                     envio.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
                 consultarLote.ConsultarLoteRpsEnvio.Protocolo =
-                    envio.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
+                    resposta.Split(new string[] { "<Protocolo>", "</Protocolo>" }, StringSplitOptions.None)[1];
                 BeltaroConsultarLoteRps(consultarLote, url, certificado, ref resposta);
             }
             else
