@@ -484,8 +484,7 @@ namespace plugins
             tcInfRps origRps = origInf.Rps;
             destRps.Id = origRps.Id.Replace("rps:", "");
 
-            int zero = Convert.ToInt32(destRps.Id);
-            destRps.Id = Convert.ToString(zero);
+            destRps.Id = Convert.ToString(Convert.ToInt32(destRps.Id));
 
             destRps.IdentificacaoRps = new nfse_link3.tcIdentificacaoRps();
             destRps.IdentificacaoRps.Numero = destRps.Id;
