@@ -503,7 +503,6 @@ namespace plugins
             tcDadosServico origSrv = origInf.Servico;
 
             destSrv.Valores = new nfse_link3.tcValoresDeclaracaoServico();
-            destSrv.Valores = new nfse_link3.tcValoresDeclaracaoServico();
             destSrv.Valores.ValorServicos = origSrv.Valores.ValorServicos;
             destSrv.Valores.ValorDeducoes = origSrv.Valores.ValorDeducoes;
             destSrv.Valores.ValorDeducoesSpecified = true;
