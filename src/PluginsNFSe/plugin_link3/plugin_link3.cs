@@ -744,7 +744,7 @@ namespace plugins
             }
             catch
             {
-                return txt = "<ConsultarLoteRpsResposta>" +
+                return "<ConsultarLoteRpsResposta>" +
                                     "<Situacao>3</Situacao>" +
                                         "<ListaMensagemRetorno>" +
                                             "<MensagemRetorno>" +
